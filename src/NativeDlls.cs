@@ -58,4 +58,99 @@ namespace com.sap.nw.nwbc.starter.implementation
             UInt32 index,
             out IntPtr ppIFrameDecode);
     }
+
+    //--------------------------------------------------
+
+    [StructLayout(LayoutKind.Sequential)]
+    struct Int32Rect
+    {
+        internal int x;
+        internal int y;
+        internal int width;
+        internal int height;
+    }
+
+    enum WICDecodeOptions
+    {
+        WICDecodeMetadataCacheOnDemand = 0
+    }
+
+    enum DitherType
+    {
+        DitherTypeNone = 0
+    }
+
+    enum WICPaletteType
+    {
+        WICPaletteTypeCustom = 0
+    }
+
+    enum WICBitmapTransformOptions
+    {
+        WICBitmapTransformFlipVertical = 0x10
+    }
+
+    class WICPixelFormatGUIDs
+    {
+        internal static readonly Guid WICPixelFormat32bppBGRA = new Guid("6fddc324-4e03-4bfe-b185-3d77768dc90f");
+    }
+
+    //--------------------------------------------------
+
+    class WICCodec
+    {
+        [DllImport(Dlls.WindowsCodecs, EntryPoint = "WICCreateImagingFactory_Proxy")]
+        internal extern static int CreateImagingFactory(
+            UInt32 SDKVersion,
+            out IntPtr ppIImagingFactory);
+    }
+
+    //--------------------------------------------------
+
+    class WICImagingFactory
+    {
+        [DllImport(Dlls.WindowsCodecs, EntryPoint = "IWICImagingFactory_CreateDecoderFromStream_Proxy")]
+        internal extern static int CreateDecoderFromStream(
+            IntPtr THIS_PTR,
+            System.Runtime.InteropServices.ComTypes.IStream pIStream,
+            ref Guid pguidVendor,
+            WICDecodeOptions metadataOptions,
+            out IntPtr ppIDecoder);
+
+        [DllImport(Dlls.WindowsCodecs, EntryPoint = "IWICImagingFactory_CreateFormatConverter_Proxy")]
+        internal extern static int CreateFormatConverter(
+            IntPtr THIS_PTR,
+            out IntPtr ppIFormatConverter);
+
+        [DllImport(Dlls.WindowsCodecs, EntryPoint = "IWICImagingFactory_CreateBitmapFlipRotator_Proxy")]
+        internal extern static int CreateBitmapFlipRotator(
+            IntPtr THIS_PTR,
+            out IntPtr ppIBitmapFlipRotator);
+    }
+
+    //--------------------------------------------------
+
+    class WICFormatConverter
+    {
+        [DllImport(Dlls.WindowsCodecs, EntryPoint = "IWICFormatConverter_Initialize_Proxy")]
+        internal extern static int Initialize(
+            IntPtr THIS_PTR,
+            IntPtr pISource,
+            ref Guid dstFormat,
+            DitherType dither,
+            IntPtr pIPalette,
+            double alphaThresholdPercent,
+            WICPaletteType paletteTranslate);
+    }
+
+    //--------------------------------------------------
+
+    class WICBitmapFlipRotator
+    {
+        [DllImport(Dlls.WindowsCodecs, EntryPoint = "IWICBitmapFlipRotator_Initialize_Proxy")]
+        internal extern static int Initialize(
+            IntPtr THIS_PTR,
+            IntPtr pISource,
+            WICBitmapTransformOptions options);
+    }
 }

@@ -35,7 +35,7 @@ namespace com.sap.nw.nwbc.starter.implementation
                 using (new util.trace.Footprint<Starter>())
                 {
                     // Read nwbc.exe version.
-                    var fileVersionInfo = Process.GetCurrentProcess().MainModule.FileVersionInfo;
+                    var fileVersionInfo = FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location);
                     var version = fileVersionInfo.ProductVersion;
 
                     // Prepare splash screen info text.
@@ -575,7 +575,7 @@ namespace com.sap.nw.nwbc.starter.implementation
 
                     // Pixels follow the header directly, because 32-bit BI_RGB with biClrUsed 0
                     // has no colour table.
-                    IntPtr pixelStart = (IntPtr)(pDib.ToInt32() + Marshal.SizeOf(typeof(BITMAPINFOHEADER)));
+                    IntPtr pixelStart = (IntPtr)(pDib.ToInt64() + Marshal.SizeOf(typeof(BITMAPINFOHEADER)));
 
                     // Fields not set in the initializer, such as resolution and colour counts,
                     // stay zero.
@@ -648,6 +648,8 @@ namespace com.sap.nw.nwbc.starter.implementation
 
         private static void ReleaseInterface(ref System.IntPtr pInterface)
         {
+            Marshal.Release(pInterface);
+            pInterface = IntPtr.Zero;
         }
 
         /// <summary>
