@@ -474,7 +474,7 @@ enum { BRUSH = 1, FONT };
 
 typedef struct { int kind; int32_t width, height; uint16_t bit_count; } brush;
 typedef struct { int kind; int height, weight; char face[32]; } font;
-typedef struct { void *window; font *font; int text_color, background_color; } dc;
+typedef struct { font *font; int text_color, background_color; } dc;
 typedef int (*window_proc)(void *hWnd, int Msg, int wParam, int lParam);
 
 typedef struct window_class {
@@ -484,7 +484,7 @@ typedef struct window_class {
     brush *background;
 } window_class;
 
-typedef struct { window_class *window_class; int x, y, width, height; } window;
+typedef struct { window_class *window_class; } window;
 
 /* WNDCLASSEXW as the starter lays it out. */
 typedef struct {
@@ -534,7 +534,7 @@ window *CreateWindowExW(uint32_t dwExStyle, const WCHAR *lpClassName, const WCHA
     window *w = c ? malloc(sizeof *w) : NULL;
     if (!w)
         return NULL;
-    *w = (window){c, x, y, nWidth, nHeight};
+    w->window_class = c;
     fprintf(stderr, "win32: window \"%s\" created at %d,%d, %dx%d\n", c->name, x, y, nWidth, nHeight);
     return w;
 }
@@ -579,10 +579,7 @@ int GetSystemMetrics(int nIndex) { return nIndex == 0 ? 1920 : nIndex == 1 ? 108
 
 dc *GetDC(void *hWnd)
 {
-    dc *d = calloc(1, sizeof *d);
-    if (d)
-        d->window = hWnd;
-    return d;
+    return calloc(1, sizeof(dc));
 }
 
 int ReleaseDC(void *hWnd, dc *hDC)
