@@ -109,8 +109,8 @@ namespace com.sap.nw.nwbc.starter.implementation
         }
 
         /// <summary>
-        /// Returns at the first product name containing "4.6". For example, "4.6.2" passes and
-        /// "4.7" does not. If nothing matches, it shows a message box and throws.
+        /// Returns at the first product name of version 4.6 or later. For example, "4.6.2" and "4.8"
+        /// pass and "4.5" does not. If nothing matches, it shows a message box and throws.
         /// </summary>
         static void CheckDotNetVersion()
         {
@@ -118,7 +118,7 @@ namespace com.sap.nw.nwbc.starter.implementation
             foreach (var row in systemTable)
             {
                 var productName = row[(int)util.info.BasicSystemInformation.Columns.ProductName];
-                if (productName.Contains(@"4.6"))
+                if (IsVersion46OrLater(productName))
                 {
                     return;
                 }
@@ -129,7 +129,7 @@ namespace com.sap.nw.nwbc.starter.implementation
             foreach (var row in systemTable)
             {
                 var productName = row[(int)util.info.BasicSystemInformation.Columns.ProductName];
-                if (productName.Contains(@"4.6"))
+                if (IsVersion46OrLater(productName))
                 {
                     return;
                 }
@@ -143,6 +143,16 @@ namespace com.sap.nw.nwbc.starter.implementation
             // The dialog is modal and returns before this throw, so Main logs the same text after
             // the user has seen it.
             throw new util.NwbcException(message);
+        }
+
+        /// <summary>
+        /// Compares the first number with a dot in the product name, such as 4.8 in
+        /// ".NET Framework 4.8.03761" or 4.0 in ".NET4.0C".
+        /// </summary>
+        static bool IsVersion46OrLater(string productName)
+        {
+            var match = System.Text.RegularExpressions.Regex.Match(productName, @"\d+\.\d+");
+            return match.Success && new Version(match.Value) >= new Version(4, 6);
         }
 
         /// <summary>

@@ -60,6 +60,18 @@ namespace nwbc.Tests
         }
 
         [Fact]
+        public void RuntimeCheck_PassesOnANewerRuntime()
+        {
+            var run = new NwbcRun(withRegistry: false);
+            var key = Path.Combine(run.Registry, "LocalMachine/software/microsoft/net framework setup/ndp/v4/full");
+            Directory.CreateDirectory(key);
+            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"Version\" type=\"string\">4.8.03761</value></values>");
+            run.Start();
+            Assert.True(run.Line(Core) >= 0);
+            Assert.Equal(-1, run.Line("message box"));
+        }
+
+        [Fact]
         public void MissingCore_IsTracedAndShownInTheEmergencyLog()
         {
             var run = new NwbcRun(withCore: false).Start();
