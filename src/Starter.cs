@@ -620,11 +620,12 @@ namespace com.sap.nw.nwbc.starter.implementation
             }
             catch
             {
-                // On any failure the DIB block is freed here.
+                // On any failure the DIB block is freed here and the error is passed on.
                 if (hGlobal != System.IntPtr.Zero)
                 {
                     Kernel32.GlobalFree(hGlobal);
                 }
+                throw;
             }
             finally
             {

@@ -80,5 +80,14 @@ namespace nwbc.Tests
                 0, 0, 0xff, 0xff, 0, 0, 0xff, 0xff       // red, the top row, last
             }, pixels);
         }
+
+        [Fact]
+        public void CreateBitmapBits_PassesOnAFailedDecoding()
+        {
+            var createBitmapBits = typeof(Splash).GetMethod("CreateBitmapBits", BindingFlags.NonPublic | BindingFlags.Static);
+            var args = new object[] { new ByteStream(new byte[] { 1, 2, 3 }), null, null, null };
+            var failure = Assert.Throws<TargetInvocationException>(() => createBitmapBits.Invoke(null, args));
+            Assert.Equal("CreateDecoderFromStream failed", failure.InnerException.Message);
+        }
     }
 }
