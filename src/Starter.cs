@@ -679,9 +679,10 @@ namespace com.sap.nw.nwbc.starter.implementation
             {
                 IntPtr pRes = Kernel32.GlobalLock(hRes);
                 Kernel32.CopyMemory(pRes, hResData, dwSize);
+                Kernel32.GlobalUnlock(hRes);
 
-                // Passing false means that releasing the stream does not free hRes.
-                Ole32.CreateStreamOnHGlobal(hRes, false, out stream);
+                // Passing true means that releasing the stream frees hRes.
+                Ole32.CreateStreamOnHGlobal(hRes, true, out stream);
             }
 
             return stream;
@@ -703,9 +704,12 @@ namespace com.sap.nw.nwbc.starter.implementation
             int width, height;
             System.Runtime.InteropServices.ComTypes.IStream idataObject = GetHBitmapFromResource(hInstance, SplashScreenResourceType, SplashScreenResourceId);
             CreateBitmapBits(idataObject, out hBitmap, out width, out height);
+            Marshal.ReleaseComObject(idataObject);
             // The window has exactly the image size, so one tile of this pattern brush covers it
-            // as the class background.
+            // as the class background. The brush keeps its own copy of the DIB, and the class
+            // owns the brush.
             IntPtr hBrush = Gdi32.CreateDIBPatternBrush(hBitmap, 1 /* DIB_PAL_COLORS */);
+            Kernel32.GlobalFree(hBitmap);
 
             WNDCLASSEX windowclass = new WNDCLASSEX();
             // CS_HREDRAW = 2, CS_VREDRAW = 1
