@@ -339,8 +339,8 @@ namespace com.sap.nw.nwbc.starter.implementation
             internal static extern int DefWindowProc(
                 IntPtr hWnd,
                 int Msg,
-                int wParam,
-                int lParam);
+                IntPtr wParam,
+                IntPtr lParam);
 
             [DllImport(Dlls.User32, CharSet = CharSet.Unicode)]
             internal static extern IntPtr LoadCursor(IntPtr hInstance, IntPtr lpCursorName);
@@ -358,7 +358,7 @@ namespace com.sap.nw.nwbc.starter.implementation
             internal static extern int DrawText(IntPtr hdc, String lpStr, int nCount, ref Rect lpRect,
                                                        int wFormat);
 
-            internal delegate int WindowProc(IntPtr hWnd, int Msg, int wParam, int lParam);
+            internal delegate int WindowProc(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam);
         }
 
         private class Gdi32
@@ -785,7 +785,7 @@ namespace com.sap.nw.nwbc.starter.implementation
 
         #region Message Handlers
 
-        int WndPrc(IntPtr hWnd, int Msg, int wParam, int lParam)
+        int WndPrc(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam)
         {
             const int WM_PAINT = 0x000F;
 

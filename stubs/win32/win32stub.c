@@ -475,7 +475,7 @@ enum { BRUSH = 1, FONT };
 typedef struct { int kind; int32_t width, height; uint16_t bit_count; } brush;
 typedef struct { int kind; int height, weight; char face[32]; } font;
 typedef struct { font *font; int text_color, background_color; } dc;
-typedef int (*window_proc)(void *hWnd, int Msg, int wParam, int lParam);
+typedef int (*window_proc)(void *hWnd, int Msg, intptr_t wParam, intptr_t lParam);
 
 typedef struct window_class {
     struct window_class *next;
@@ -559,7 +559,7 @@ int RedrawWindow(window *hWnd, const RECT *lprcUpdate, void *hrgnUpdate, uint32_
 }
 
 /* On WM_PAINT the class brush paints the background. */
-int DefWindowProcW(window *hWnd, int Msg, int wParam, int lParam)
+int DefWindowProcW(window *hWnd, int Msg, intptr_t wParam, intptr_t lParam)
 {
     brush *b = hWnd->window_class->background;
     if (Msg == 0x000F && b)
