@@ -12,6 +12,18 @@ namespace nwbc.Tests
 
         static readonly Lazy<NwbcRun> Started = new Lazy<NwbcRun>(() => new NwbcRun().Start());
 
+        /// <summary>
+        /// Starts with a registry that holds only the given values under HKLM\SOFTWARE\Microsoft.
+        /// </summary>
+        static NwbcRun StartWithOnlyKey(string key, string values)
+        {
+            var run = new NwbcRun(withRegistry: false);
+            var folder = Path.Combine(run.Registry, "LocalMachine/software/microsoft", key);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "values.xml"), "<values>" + values + "</values>");
+            return run.Start();
+        }
+
         [Fact]
         public void Start_HandsTheSplashToTheCoreAndTracesTheStart()
         {
@@ -50,11 +62,7 @@ namespace nwbc.Tests
         [Fact]
         public void RuntimeCheck_PassesOnAUserAgentToken()
         {
-            var run = new NwbcRun(withRegistry: false);
-            var key = Path.Combine(run.Registry, "LocalMachine/software/microsoft/windows/currentversion/internet settings/5.0/user agent/post platform");
-            Directory.CreateDirectory(key);
-            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\".NET4.6\" type=\"string\"/></values>");
-            run.Start();
+            var run = StartWithOnlyKey("windows/currentversion/internet settings/5.0/user agent/post platform", "<value name=\".NET4.6\" type=\"string\"/>");
             Assert.True(run.Line(Core) >= 0);
             Assert.Equal(-1, run.Line("message box"));
         }
@@ -62,11 +70,7 @@ namespace nwbc.Tests
         [Fact]
         public void RuntimeCheck_PassesOnANewerRuntime()
         {
-            var run = new NwbcRun(withRegistry: false);
-            var key = Path.Combine(run.Registry, "LocalMachine/software/microsoft/net framework setup/ndp/v4/full");
-            Directory.CreateDirectory(key);
-            File.WriteAllText(Path.Combine(key, "values.xml"), "<values><value name=\"Version\" type=\"string\">4.8.03761</value></values>");
-            run.Start();
+            var run = StartWithOnlyKey("net framework setup/ndp/v4/full", "<value name=\"Version\" type=\"string\">4.8.03761</value>");
             Assert.True(run.Line(Core) >= 0);
             Assert.Equal(-1, run.Line("message box"));
         }
