@@ -71,7 +71,7 @@ namespace com.sap.nw.nwbc.starter.implementation
             }
             catch (Exception e)
             {
-                // Show emergence log window.
+                // Show emergency log window.
                 try
                 {
                     // If the trace log itself throws, the emergency log is used instead, so the
@@ -81,12 +81,12 @@ namespace com.sap.nw.nwbc.starter.implementation
                 catch
                 {
                     // Exceptions thrown here are not caught and end the process.
-                    util.EmergenceLog.LogException(e, "Failed to execute SAP Business Client");
+                    util.EmergencyLog.LogException(e, "Failed to execute SAP Business Client");
                 }
                 
                 // The emergency log window is shown after both logging paths, whichever of them
                 // succeeded.
-                util.EmergenceLog.Show();
+                util.EmergencyLog.Show();
             }
             catch
             {
@@ -100,11 +100,11 @@ namespace com.sap.nw.nwbc.starter.implementation
                 }
                 catch
                 {
-                    util.EmergenceLog.LogException(ex, "Failed to execute SAP Business Client");
+                    util.EmergencyLog.LogException(ex, "Failed to execute SAP Business Client");
                 }
 
                 // Show log window.
-                util.EmergenceLog.Show();
+                util.EmergencyLog.Show();
             }
         }
 

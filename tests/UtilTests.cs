@@ -51,7 +51,7 @@ namespace nwbc.Tests
             }
             var entry = "TraceTestAmbit: " + text + "\nSystem.InvalidOperationException: broken\n  at nwbc.Tests.TraceTests.LogException_";
             Assert.Contains(entry, TraceFile);
-            var entries = (List<string>)typeof(EmergenceLog).GetField("_entries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var entries = (List<string>)typeof(EmergencyLog).GetField("_entries", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             Assert.StartsWith(text + "\nSystem.InvalidOperationException: broken\n  at nwbc.Tests.", entries.Last());
         }
     }

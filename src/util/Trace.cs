@@ -66,7 +66,7 @@ namespace com.sap.nw.nwbc.util.trace
         internal static void LogException(Exception e, string text)
         {
             TraceFile.Write(typeof(T).Name, text + Environment.NewLine + e);
-            EmergenceLog.LogException(e, text);
+            EmergencyLog.LogException(e, text);
         }
     }
 }

@@ -17,7 +17,7 @@ namespace com.sap.nw.nwbc.util
     /// <summary>
     /// Keeps failures in memory and shows them in a window when nothing else can.
     /// </summary>
-    static class EmergenceLog
+    static class EmergencyLog
     {
         static readonly List<string> _entries = new List<string>();
 
