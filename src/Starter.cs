@@ -208,7 +208,7 @@ namespace com.sap.nw.nwbc.starter.implementation
         {
             // Assigned once here so that the same delegate instance is passed to RegisterClassEx
             // and stays referenced for the object's lifetime.
-            _splashWndProc = WndPrc;
+            _splashWndProc = WndProc;
         }
 
         public void Dispose()
@@ -667,7 +667,7 @@ namespace com.sap.nw.nwbc.starter.implementation
         /// The resource bytes are copied into a movable HGLOBAL because CreateStreamOnHGlobal only
         /// works on such a block. Returns null when GlobalAlloc fails.
         /// </summary>
-        private static System.Runtime.InteropServices.ComTypes.IStream GetHBitmapFromResource(IntPtr hInstance, string resourceType, int resourceId)
+        private static System.Runtime.InteropServices.ComTypes.IStream GetStreamFromResource(IntPtr hInstance, string resourceType, int resourceId)
         {
             System.Runtime.InteropServices.ComTypes.IStream stream = null;
             IntPtr hResInfo = Kernel32.FindResource(hInstance, resourceId, resourceType);
@@ -700,16 +700,16 @@ namespace com.sap.nw.nwbc.starter.implementation
 
             IntPtr hInstance = Marshal.GetHINSTANCE(this.GetType().Module);
 
-            IntPtr hBitmap;
+            IntPtr hDib;
             int width, height;
-            System.Runtime.InteropServices.ComTypes.IStream idataObject = GetHBitmapFromResource(hInstance, SplashScreenResourceType, SplashScreenResourceId);
-            CreateBitmapBits(idataObject, out hBitmap, out width, out height);
-            Marshal.ReleaseComObject(idataObject);
+            System.Runtime.InteropServices.ComTypes.IStream resourceStream = GetStreamFromResource(hInstance, SplashScreenResourceType, SplashScreenResourceId);
+            CreateBitmapBits(resourceStream, out hDib, out width, out height);
+            Marshal.ReleaseComObject(resourceStream);
             // The window has exactly the image size, so one tile of this pattern brush covers it
             // as the class background. The brush keeps its own copy of the DIB, and the class
             // owns the brush.
-            IntPtr hBrush = Gdi32.CreateDIBPatternBrush(hBitmap, 1 /* DIB_PAL_COLORS */);
-            Kernel32.GlobalFree(hBitmap);
+            IntPtr hBrush = Gdi32.CreateDIBPatternBrush(hDib, 1 /* DIB_PAL_COLORS */);
+            Kernel32.GlobalFree(hDib);
 
             WNDCLASSEX windowclass = new WNDCLASSEX();
             // CS_HREDRAW = 2, CS_VREDRAW = 1
@@ -785,7 +785,7 @@ namespace com.sap.nw.nwbc.starter.implementation
 
         #region Message Handlers
 
-        int WndPrc(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam)
+        int WndProc(IntPtr hWnd, int Msg, IntPtr wParam, IntPtr lParam)
         {
             const int WM_PAINT = 0x000F;
 
