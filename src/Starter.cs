@@ -348,13 +348,13 @@ namespace com.sap.nw.nwbc.starter.implementation
             [DllImport(Dlls.User32)]
             internal static extern int GetSystemMetrics(int nIndex);
 
-            [DllImport(@"user32.dll")]
+            [DllImport(Dlls.User32)]
             internal static extern IntPtr GetDC(IntPtr hWnd);
 
-            [DllImport(@"user32.dll")]
+            [DllImport(Dlls.User32)]
             internal static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
 
-            [DllImport(@"user32.dll", CharSet = CharSet.Unicode)]
+            [DllImport(Dlls.User32, CharSet = CharSet.Unicode)]
             internal static extern int DrawText(IntPtr hdc, String lpStr, int nCount, ref Rect lpRect,
                                                        int wFormat);
 
@@ -363,7 +363,7 @@ namespace com.sap.nw.nwbc.starter.implementation
 
         private class Gdi32
         {
-            [DllImport(@"gdi32.dll")]
+            [DllImport(Dlls.Gdi32)]
             internal static extern IntPtr CreateFont(int nHeight, int nWidth, int nEscapement,
                                                   int nOrientation, int fnWeight, UInt32 fdwItalic,
                                                   UInt32 fdwUnderline, UInt32 fdwStrikeOut,
@@ -371,18 +371,18 @@ namespace com.sap.nw.nwbc.starter.implementation
                                                   UInt32 fdwClipPrecision, UInt32 fdwQuality,
                                                   UInt32 fdwPitchAndFamily, string lpszFace);
 
-            [DllImport(@"gdi32.dll", SetLastError = true, ExactSpelling = true)]
+            [DllImport(Dlls.Gdi32, SetLastError = true, ExactSpelling = true)]
             internal static extern IntPtr SelectObject(IntPtr hdc, IntPtr hgdiobj);
 
-            [DllImport(@"gdi32.dll")]
+            [DllImport(Dlls.Gdi32)]
             internal static extern int SetTextColor(IntPtr hdc, int crColor);
-            [DllImport(@"gdi32.dll")]
+            [DllImport(Dlls.Gdi32)]
             internal static extern int SetBkColor(IntPtr hdc, int crColor);
 
-            [DllImport(@"gdi32.dll")]
+            [DllImport(Dlls.Gdi32)]
             internal static extern bool DeleteObject(IntPtr hGdiObject);
 
-            [DllImport(@"gdi32.dll")]
+            [DllImport(Dlls.Gdi32)]
             internal static extern IntPtr CreateDIBPatternBrush(IntPtr hPackedDIB, int wUsage);
         }
         #endregion
@@ -446,9 +446,8 @@ namespace com.sap.nw.nwbc.starter.implementation
                 _foreground = foreground;
                 _background = background;
                 _bounds = bounds;
-                // Weight 800 is FW_EXTRABOLD and 400 is FW_NORMAL. Quality 5 is CLEARTYPE_QUALITY
-                // and 3 is NONANTIALIASED_QUALITY.
-                _hFont = CreateFont(height, bold ? 800 : 400, (uint)(antialias ? 5 : 3));
+                _hFont = CreateFont(height, (int)(bold ? FontWeight.FW_EXTRABOLD : FontWeight.FW_NORMAL),
+                                    (uint)(antialias ? FontQuality.CLEARTYPE_QUALITY : FontQuality.NONANTIALIASED_QUALITY));
             }
 
             /// <summary>
@@ -604,8 +603,8 @@ namespace com.sap.nw.nwbc.starter.implementation
 
                     Int32Rect sourceRect;
                     sourceRect.x = sourceRect.y = 0;
-                    sourceRect.width = (int)(cx = (int)width);
-                    sourceRect.height = (int)(cy = (int)height);
+                    sourceRect.width = cx = (int)width;
+                    sourceRect.height = cy = (int)height;
 
                     int hr = WICBitmapSource.CopyPixels(pWICBitmapFlipRotator, ref sourceRect, (uint)stride,
                                                       (uint)stride * height, pixelStart);
