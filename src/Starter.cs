@@ -168,7 +168,7 @@ namespace com.sap.nw.nwbc.starter.implementation
             var corePath = Path.Combine(directory, @"NwbcCore.exe");
             // A missing type or method makes GetType or GetMethod return null. The next call then
             // throws a NullReferenceException, which Main logs.
-            var assembly = System.Reflection.Assembly.LoadFile(corePath);
+            var assembly = Assembly.LoadFile(corePath);
 
             // Get type of runner.
             var appType = assembly.GetType(@"com.sap.nw.nwbc.core.implementation.App");
@@ -202,7 +202,7 @@ namespace com.sap.nw.nwbc.starter.implementation
         const int SplashScreenResourceId = 101;
         const string SplashScreenResourceType = "PNG";
 
-        com.sap.nw.nwbc.util.trace.Footprint _splashOpenWatch = null;
+        util.trace.Footprint _splashOpenWatch = null;
 
         public Splash()
         {
@@ -215,7 +215,7 @@ namespace com.sap.nw.nwbc.starter.implementation
         {
             // Nothing is closed when Open never created a window, for example when class
             // registration failed.
-            if (_splashScreenHwnd != System.IntPtr.Zero)
+            if (_splashScreenHwnd != IntPtr.Zero)
             {
                 Close();
             }
@@ -456,10 +456,10 @@ namespace com.sap.nw.nwbc.starter.implementation
             /// </summary>
             ~TextDrawer()
             {
-                if (_hFont != System.IntPtr.Zero)
+                if (_hFont != IntPtr.Zero)
                 {
                     Gdi32.DeleteObject(_hFont);
-                    _hFont = System.IntPtr.Zero;
+                    _hFont = IntPtr.Zero;
                 }
             }
 
@@ -516,7 +516,7 @@ namespace com.sap.nw.nwbc.starter.implementation
         static void CreateBitmapBits(System.Runtime.InteropServices.ComTypes.IStream resourceStream,
                               out IntPtr hGlobal, out int cx, out int cy)
         {
-            hGlobal = System.IntPtr.Zero;
+            hGlobal = IntPtr.Zero;
             cx = cy = 0;
 
             IntPtr pWICImagingFactory = IntPtr.Zero;
@@ -620,7 +620,7 @@ namespace com.sap.nw.nwbc.starter.implementation
             catch
             {
                 // On any failure the DIB block is freed here and the error is passed on.
-                if (hGlobal != System.IntPtr.Zero)
+                if (hGlobal != IntPtr.Zero)
                 {
                     Kernel32.GlobalFree(hGlobal);
                 }
@@ -634,29 +634,29 @@ namespace com.sap.nw.nwbc.starter.implementation
                     ReleaseInterface(ref pWICBitmapFlipRotator);
                 }
 
-                if (pWICFormatConverter != System.IntPtr.Zero)
+                if (pWICFormatConverter != IntPtr.Zero)
                 {
                     ReleaseInterface(ref pWICFormatConverter);
                 }
 
-                if (pWICBitmapFrameDecode != System.IntPtr.Zero)
+                if (pWICBitmapFrameDecode != IntPtr.Zero)
                 {
                     ReleaseInterface(ref pWICBitmapFrameDecode);
                 }
 
-                if (pWICBitmapDecoder != System.IntPtr.Zero)
+                if (pWICBitmapDecoder != IntPtr.Zero)
                 {
                     ReleaseInterface(ref pWICBitmapDecoder);
                 }
 
-                if (pWICImagingFactory != System.IntPtr.Zero)
+                if (pWICImagingFactory != IntPtr.Zero)
                 {
                     ReleaseInterface(ref pWICImagingFactory);
                 }
             }
         }
 
-        private static void ReleaseInterface(ref System.IntPtr pInterface)
+        private static void ReleaseInterface(ref IntPtr pInterface)
         {
             Marshal.Release(pInterface);
             pInterface = IntPtr.Zero;
@@ -695,7 +695,7 @@ namespace com.sap.nw.nwbc.starter.implementation
         {
             // This stays open until Close disposes it, so it spans the whole time the splash is
             // shown.
-            this._splashOpenWatch = new com.sap.nw.nwbc.util.trace.Footprint("SplashScreen shown");
+            this._splashOpenWatch = new util.trace.Footprint("SplashScreen shown");
 
             IntPtr hInstance = Marshal.GetHINSTANCE(this.GetType().Module);
 
@@ -772,10 +772,10 @@ namespace com.sap.nw.nwbc.starter.implementation
                 this._splashOpenWatch = null;
             }
 
-            if (this._splashScreenHwnd != System.IntPtr.Zero)
+            if (this._splashScreenHwnd != IntPtr.Zero)
             {
                 User32.DestroyWindow(this._splashScreenHwnd);
-                this._splashScreenHwnd = System.IntPtr.Zero;
+                this._splashScreenHwnd = IntPtr.Zero;
                 this._drawers.Clear();
             }
         }
